@@ -61,7 +61,7 @@ internal static class ReloadBalance
         }
         catch (Exception ex)
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             _unavailable = true;
             Log.LogError("[ReloadBalance] Optional module could not start: " + ex);
         }

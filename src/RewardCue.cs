@@ -1,0 +1,3 @@
+namespace StraftatDeathmatch {
+    internal enum RewardCue { None, Bounty, Nemesis, Revenge }
+}
