@@ -1,0 +1,10 @@
+namespace Example
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            Session.Load();
+        }
+    }
+}
