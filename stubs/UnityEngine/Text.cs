@@ -8,16 +8,19 @@ namespace UnityEngine
 {
     public class Font : Object
     {
-        // Font files (*.ttf, *.otf, *.ttc) in the usual Linux font folders.
+        // The system's font folders: the usual Linux ones (a test may point them elsewhere).
+        public static string[] OSFontFolders =
+        {
+            "/usr/share/fonts", "/usr/local/share/fonts", Path.Combine(Home, ".fonts"), Path.Combine(Home, ".local", "share", "fonts")
+        };
+
+        private static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+
+        // Font files (*.ttf, *.otf, *.ttc) in the system's font folders.
         public static string[] GetPathsToOSFonts()
         {
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            string[] folders =
-            {
-                "/usr/share/fonts", "/usr/local/share/fonts", Path.Combine(home, ".fonts"), Path.Combine(home, ".local", "share", "fonts")
-            };
             var result = new List<string>();
-            foreach (string folder in folders)
+            foreach (string folder in OSFontFolders)
             {
                 if (!Directory.Exists(folder))
                 {
