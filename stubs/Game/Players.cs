@@ -101,7 +101,7 @@ public class PlayerManager : NetworkBehaviour
         waitForRoundStartCoroutine = StartCoroutine(WaitForRoundStart());
     }
 
-    // Vanilla: every new body waits out the round-start countdown before it may move.
+    // Vanilla: every new body waits out the round-start countdown, checked each frame, before it may move.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator WaitForRoundStart()
     {
@@ -114,7 +114,11 @@ public class PlayerManager : NetworkBehaviour
         {
             PauseManager.Instance.startRound = true;
         }
-        yield return new WaitForSeconds(GameManager.RoundStartSeconds);
+        float start = Time.time + GameManager.RoundStartSeconds;
+        while (Time.time < start)
+        {
+            yield return null;
+        }
         SetPlayerMove(true);
         if (player != null)
         {
@@ -136,11 +140,17 @@ public class PlayerManager : NetworkBehaviour
         }
     }
 
-    // The owner reports its map as loaded (ServerRpc); the server counts it.
+    // The owner reports its map as loaded (ServerRpc): the call reaches the server's RPC logic a frame later.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void IncrementReadyPlayers()
     {
-        RpcLogic___IncrementReadyPlayers_328543758(Owner);
+        StartCoroutine(SendIncrementReadyPlayers(Owner));
+    }
+
+    private IEnumerator SendIncrementReadyPlayers(FishNet.Connection.NetworkConnection conn)
+    {
+        yield return null;
+        RpcLogic___IncrementReadyPlayers_328543758(conn);
     }
 
     public void RpcLogic___IncrementReadyPlayers_328543758(FishNet.Connection.NetworkConnection conn)
