@@ -386,6 +386,8 @@ public static class Lobby
             Model(Part(root, "Body", new Vector3(0f, 0.8f, 0f)), new Vector3(0.35f, 0.8f, 0.25f), skin),
             Model(Part(root, "Head", new Vector3(0f, 1.75f, 0f)), new Vector3(0.2f, 0.2f, 0.2f), skin),
         };
+        // The game's head mesh asset keeps its own name.
+        setup.gameObjectsToDisableForMe[1].GetComponent<MeshFilter>().sharedMesh.name = "SM_Aboubi_Head00";
         GameObject hitboxes = Part(root, "Hitboxes", Vector3.zero);
         GameObject torso = Part(hitboxes, "Torso", new Vector3(0f, 0.9f, 0f));
         torso.layer = 11;

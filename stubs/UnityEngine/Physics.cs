@@ -13,6 +13,14 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every collider made, so that queries need not scan every object (destroyed ones are dropped when met).
+        internal static readonly List<Collider> Made = new List<Collider>();
+
+        public Collider()
+        {
+            Made.Add(this);
+        }
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 
@@ -102,9 +110,10 @@ namespace UnityEngine
         private static List<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
             var result = new List<Collider>();
-            foreach (Object o in Object.All.Values)
+            Collider.Made.RemoveAll(c => c.Destroyed);
+            foreach (Collider c in Collider.Made)
             {
-                if (o is Collider c && c.enabled && Engine.Live(c.gameObject) && (layerMask & (1 << c.gameObject.layer)) != 0
+                if (c.enabled && Engine.Live(c.gameObject) && (layerMask & (1 << c.gameObject.layer)) != 0
                     && !(c.isTrigger && query == QueryTriggerInteraction.Ignore))
                 {
                     result.Add(c);
@@ -188,7 +197,12 @@ namespace UnityEngine
             var result = new List<Collider>();
             foreach (Collider c in Candidates(layerMask, query))
             {
-                if (SegmentDistance(c.bounds, a, b) <= radius)
+                Bounds box = c.bounds;
+                Vector3 low = box.min - Vector3.one * radius, high = box.max + Vector3.one * radius;
+                // Boxes whose grown box the segment's own box misses are too far (quick reject).
+                if (MathF.Max(a.x, b.x) >= low.x && MathF.Min(a.x, b.x) <= high.x && MathF.Max(a.y, b.y) >= low.y
+                    && MathF.Min(a.y, b.y) <= high.y && MathF.Max(a.z, b.z) >= low.z && MathF.Min(a.z, b.z) <= high.z
+                    && SegmentDistance(box, a, b) <= radius)
                 {
                     result.Add(c);
                 }
