@@ -54,6 +54,7 @@ namespace Example
                     case "pick": Pick(Args(w, 2, 9)); break;
                     case "fire": Fire(Args(w, 1, 3)); break;
                     case "mine": Mine(Args(w, 1, 1)[1]); break;
+                    case "switch": Switch(Args(w, 1, 1)[1]); break;
                     case "move": Move(Args(w, 3, 3)); break;
                     case "face": Args(w, 2, 2); Living(w[1]); Body(w[2]); Act(() => Lobby.Face(w[1], w[2])); break;
                     case "press": Press(Args(w, 1, 1)[1]); break;
@@ -62,7 +63,7 @@ namespace Example
                     case "map": Args(w, 1, 1); Act(() => Lobby.LoadMap(w[1])); break;
                     case "screen": Args(w, 0, 0); Screen(); break;
                     case "players": Args(w, 0, 0); Players(); break;
-                    default: throw new BadInput("unknown command '" + w[0] + "' (join, start, shoot, push, fall, pick, fire, mine, move, face, press, set, wait, map, screen, players)");
+                    default: throw new BadInput("unknown command '" + w[0] + "' (join, start, shoot, push, fall, pick, fire, mine, switch, move, face, press, set, wait, map, screen, players)");
                 }
             }
             catch (BadInput e)
@@ -160,6 +161,13 @@ namespace Example
             string left2 = weapon != null && (hands.objInHand == held || hands.objInLeftHand == held)
                 ? weapon.currentAmmo + " left in the magazine" : "0 left, the empty weapon is gone from the hand";
             Console.WriteLine(w[1] + " fires " + Name(held) + (aimed ? " aimed" : " from the hip") + ": " + rounds + ", " + left2);
+        }
+
+        private void Switch(string name)
+        {
+            Living(name).GetComponent<PlayerPickup>().SwitchWeapons();
+            Console.WriteLine(name + " holds " + Hands(Body(name)));
+            Frame();
         }
 
         private void Mine(string name)
