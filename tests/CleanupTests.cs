@@ -10,22 +10,6 @@ namespace StraftatDeathmatch.Tests
 {
     public class CleanupTests
     {
-        private const ulong SteamBase = 76561198000000200UL;
-
-        private static void Players(params string[] names)
-        {
-            for (int i = 0; i < names.Length; i++)
-            {
-                Lobby.Join(names[i], SteamBase + (ulong)i, own: i == 0);
-            }
-        }
-
-        private static bool Alive(string name)
-        {
-            GameObject body = Lobby.Body(name);
-            return body != null && body.activeInHierarchy && !body.GetComponent<PlayerHealth>().isKilled;
-        }
-
         private static GameObject Ragdoll(GameObject body)
         {
             return Object.FindObjectsOfType<RagdollDress>().Select(r => r.gameObject).FirstOrDefault(r => r.name == "Ragdoll " + body.name);
@@ -35,7 +19,7 @@ namespace StraftatDeathmatch.Tests
         public void DeathRemovesTheVictimsItemsAndExplosivesAndItsRagdollAtRespawn()
         {
             TestWorld.Start();
-            Players("A", "B", "C");
+            TestWorld.Players("A", "B", "C");
             Lobby.StartRound();
             TestWorld.Wait(3.5f);
             GameObject gun = Lobby.PickUp("B", "Gun");
@@ -62,7 +46,7 @@ namespace StraftatDeathmatch.Tests
             GameObject bodyC = Lobby.Body("C");
             Lobby.Hit("A", "C", 100f);
             TestWorld.Wait(1.2f);
-            Assert.True(Alive("B"));
+            Assert.True(TestWorld.Alive("B"));
             Assert.True(ragdollB == null && hatB == null);
             Assert.NotNull(Ragdoll(bodyC));
 
@@ -82,7 +66,7 @@ namespace StraftatDeathmatch.Tests
         public void DamageZonesAreRemovedOnlyWhenAskedAndOnlyAPlayersMineGoesOff()
         {
             TestWorld.Start();
-            Players("A", "B");
+            TestWorld.Players("A", "B");
             Lobby.StartRound();
             TestWorld.Wait(3.5f);
             Assert.False(new GameObject("Gun").AddComponent<Gun>().FriendlyFireCheck());
@@ -108,45 +92,45 @@ namespace StraftatDeathmatch.Tests
             crateMine.GetComponent<ProximityMine>()._rootObject = new GameObject("Crate");
             TestWorld.Wait(1.2f);
             Assert.True(crateMine == null);
-            Assert.True(Alive("A") && Alive("B"));
+            Assert.True(TestWorld.Alive("A") && TestWorld.Alive("B"));
             Lobby.PlaceMine("A");
             TestWorld.Wait(1.2f);
-            Assert.True(Alive("A"));
-            Assert.False(Alive("B"));
+            Assert.True(TestWorld.Alive("A"));
+            Assert.False(TestWorld.Alive("B"));
         }
 
         [Fact]
         public void KillSelfNeedsTheHostsLeaveAndAClientMayOnlyKillItsOwnCurrentBody()
         {
             TestWorld.Start();
-            Players("A", "B", "C");
+            TestWorld.Players("A", "B", "C");
             Lobby.StartRound();
             TestWorld.Wait(3.5f);
             Host.Press(KeyCode.F6);
             Host.Frame();
             Assert.Contains("Kill Self ignored for player 0: Allow Kill Self is off on the host.", TestWorld.Log);
-            Assert.True(Alive("A"));
+            Assert.True(TestWorld.Alive("A"));
 
             DeathmatchPlugin.AllowKillSelf.Value = true;
             Host.Press(KeyCode.F6);
             Host.Frame();
-            Assert.False(Alive("A"));
+            Assert.False(TestWorld.Alive("A"));
             TestWorld.Wait(2.5f);
-            Assert.True(Alive("A"));
+            Assert.True(TestWorld.Alive("A"));
             Assert.All(ScoreKeeper.Scores.Values, score => Assert.Equal(0, score));
 
             int body = Lobby.Body("B").GetComponent<NetworkObject>().ObjectId;
-            CSteamID b = new CSteamID(SteamBase + 1), c = new CSteamID(SteamBase + 2);
+            CSteamID b = new CSteamID(TestWorld.SteamBase + 1), c = new CSteamID(TestWorld.SteamBase + 2);
             MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "RequestKillSelfV1", c, 1, body, "Map_Arena");
             MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "RequestKillSelfV1", b, 1, body + 1, "Map_Arena");
             MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "RequestKillSelfV1", b, 1, body, "Map_Bunker");
             Host.Frame();
-            Assert.True(Alive("B"));
+            Assert.True(TestWorld.Alive("B"));
             // C hit B a moment ago, so B's own death is C's point.
             Lobby.Hit("C", "B", 25f);
             MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "RequestKillSelfV1", b, 1, body, "Map_Arena");
             TestWorld.Wait(0.2f);
-            Assert.False(Alive("B"));
+            Assert.False(TestWorld.Alive("B"));
             Assert.Equal(1, ScoreKeeper.Scores[2]);
         }
 
@@ -154,7 +138,7 @@ namespace StraftatDeathmatch.Tests
         public void RoundFlowGuardsHoldOffTheRoundEndAndKeepTheLocalPlayersState()
         {
             TestWorld.Start();
-            Players("A", "B");
+            TestWorld.Players("A", "B");
             GameManager game = GameManager.Instance;
             Lobby.Player("A").GetComponent<PlayerManager>().IncrementReadyPlayers();
             Assert.Equal(1, game.readyPlayers);
@@ -214,9 +198,9 @@ namespace StraftatDeathmatch.Tests
         public void AClientWhoseHostReportsALiveMatchSkipsTheRoundStartWait()
         {
             TestWorld.Start(asHost: false);
-            CSteamID host = new CSteamID(SteamBase);
-            Lobby.Join("H", SteamBase, own: false);
-            Lobby.Join("Me", SteamBase + 1, own: true);
+            CSteamID host = new CSteamID(TestWorld.SteamBase);
+            Lobby.Join("H", TestWorld.SteamBase, own: false);
+            Lobby.Join("Me", TestWorld.SteamBase + 1, own: true);
             PlayerManager me = Lobby.Player("Me").GetComponent<PlayerManager>();
             me.SpawnPlayer(0, 0);
             TestWorld.Wait(0.5f);

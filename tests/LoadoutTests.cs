@@ -13,8 +13,6 @@ namespace StraftatDeathmatch.Tests
     {
         private static PlayerPickup Hands(string name) => Lobby.Body(name).GetComponent<PlayerPickup>();
 
-        private static int BodyId(string name) => Lobby.Body(name).GetComponent<NetworkObject>().ObjectId;
-
         private static string Held(GameObject item) => item != null ? item.name : null;
 
         private static int Live(string weapon) =>
@@ -113,10 +111,10 @@ namespace StraftatDeathmatch.Tests
         {
             TestWorld.Start();
             StartMatch();
-            int oldBody = BodyId("Bob");
+            int oldBody = TestWorld.BodyId("Bob");
             Lobby.Hit("Host", "Bob", 100f);
             TestWorld.Wait(3f);
-            int body = BodyId("Bob");
+            int body = TestWorld.BodyId("Bob");
             string scene = SceneManager.GetActiveScene().name;
             CSteamID bob = new CSteamID(200), carl = new CSteamID(300);
             void Request(CSteamID from, string right, string left, int id, string map, string request) =>
@@ -167,11 +165,11 @@ namespace StraftatDeathmatch.Tests
 
             SentRpc request = MyceliumNetwork.Sent.Single(s => s.Method == "RequestLoadoutV2");
             Assert.Equal(new CSteamID(100), request.Target);
-            Assert.Equal(new object[] { 1, "AK-K", "", BodyId("Me"), scene }, request.Args.Take(5).ToArray());
+            Assert.Equal(new object[] { 1, "AK-K", "", TestWorld.BodyId("Me"), scene }, request.Args.Take(5).ToArray());
 
             GameObject item = Object.Instantiate(SpawnerManager.NameToWeaponDict["AK-K"]);
             InstanceFinder.ServerManager.Spawn(item);
-            object[] reply = { 1, item.GetComponent<NetworkObject>().ObjectId, -1, BodyId("Me"), scene, request.Args[5] };
+            object[] reply = { 1, item.GetComponent<NetworkObject>().ObjectId, -1, TestWorld.BodyId("Me"), scene, request.Args[5] };
             MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "LoadoutSpawnedV2", new CSteamID(100),
                 reply.Take(5).Append("other request").ToArray());
             TestWorld.Wait(0.5f);

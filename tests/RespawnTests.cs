@@ -6,22 +6,6 @@ namespace StraftatDeathmatch.Tests
 {
     public class RespawnTests
     {
-        private const ulong SteamBase = 76561198000000100UL;
-
-        private static void Players(params string[] names)
-        {
-            for (int i = 0; i < names.Length; i++)
-            {
-                Lobby.Join(names[i], SteamBase + (ulong)i, own: i == 0);
-            }
-        }
-
-        private static bool Alive(string name)
-        {
-            GameObject body = Lobby.Body(name);
-            return body != null && body.activeInHierarchy && !body.GetComponent<PlayerHealth>().isKilled;
-        }
-
         private static SpawnPoint NearestPoint(Vector3 at)
         {
             return Object.FindObjectsOfType<SpawnPoint>(true)
@@ -34,7 +18,7 @@ namespace StraftatDeathmatch.Tests
         public void DeathDoesNotEndTheRoundAndTheVictimAndAStrandedPlayerRespawn()
         {
             TestWorld.Start();
-            Players("A", "B");
+            TestWorld.Players("A", "B");
             Lobby.StartRound();
             TestWorld.Wait(3.5f);
             DeathmatchPlugin.RespawnDelay.Value = 5f;
@@ -42,12 +26,12 @@ namespace StraftatDeathmatch.Tests
             Lobby.Hit("A", "B", 100f);
             GameObject deadBody = Lobby.Body("B");
             TestWorld.Wait(4.5f);
-            Assert.False(Alive("B"));
+            Assert.False(TestWorld.Alive("B"));
             Assert.Equal(0, RoundManager.Instance.roundsEnded);
             Assert.Null(GameManager.Instance.waitForDrawCoroutine);
 
             TestWorld.Wait(1f);
-            Assert.True(Alive("B"));
+            Assert.True(TestWorld.Alive("B"));
             Assert.NotEqual(deadBody, Lobby.Body("B"));
             Assert.Equal(4f, Lobby.Body("B").GetComponent<PlayerHealth>().health);
             SpawnPoint point = NearestPoint(Lobby.Body("B").transform.position);
@@ -55,12 +39,12 @@ namespace StraftatDeathmatch.Tests
             Assert.True(Flat(Lobby.Body("B").transform.position - point.transform.position).magnitude <= point.Radius);
 
             // A player who joins mid-match gets no body from the game: it is spawned after the grace period.
-            Lobby.Join("C", SteamBase + 2, own: false);
+            Lobby.Join("C", TestWorld.SteamBase + 2, own: false);
             TestWorld.Wait(3f);
             Assert.Null(Lobby.Body("C"));
             TestWorld.Wait(7.5f);
             Assert.Contains("[Respawn] player=2 attempt=0: no living body (no body); scheduling spawn", TestWorld.Log);
-            Assert.True(Alive("C"));
+            Assert.True(TestWorld.Alive("C"));
             Assert.Equal(0, RoundManager.Instance.roundsEnded);
         }
 
@@ -68,7 +52,7 @@ namespace StraftatDeathmatch.Tests
         public void RespawnIsFarFromEnemiesOutOfSightOffRecentPointsAndFacesAwayWhenSeen()
         {
             TestWorld.Start();
-            Players("A", "B", "C");
+            TestWorld.Players("A", "B", "C");
             Lobby.StartRound();
             TestWorld.Wait(4.5f);
             DeathmatchPlugin.RespawnDelay.Value = 0.25f;
@@ -82,7 +66,7 @@ namespace StraftatDeathmatch.Tests
             {
                 Lobby.Hit("A", "B", 100f);
                 TestWorld.Wait(0.6f);
-                Assert.True(Alive("B"));
+                Assert.True(TestWorld.Alive("B"));
                 Vector3 at = Lobby.Body("B").transform.position;
                 SpawnPoint point = NearestPoint(at);
                 Assert.Contains(point.name, new[] { "SpawnPoint 3", "SpawnPoint 4", "SpawnPoint 7", "SpawnPoint 8" });
@@ -122,7 +106,7 @@ namespace StraftatDeathmatch.Tests
         public void SpawnSelectorTakesTheStrictestTierThatHasAPoint(string active, string recent, string expected)
         {
             TestWorld.Start();
-            Players("A", "B", "C");
+            TestWorld.Players("A", "B", "C");
             Lobby.StartRound();
             Lobby.MoveTo("B", new Vector3(1.5f, 0f, 12f));
             Lobby.MoveTo("C", new Vector3(14f, 0f, -4f));
@@ -189,7 +173,7 @@ namespace StraftatDeathmatch.Tests
         public void FailedRespawnsAreRetriedAndANativeRespawnCoversMissingSpawnPoints()
         {
             TestWorld.Start();
-            Players("A", "B");
+            TestWorld.Players("A", "B");
             Lobby.StartRound();
             TestWorld.Wait(3.5f);
             PlayerManager manager = Lobby.Player("B").GetComponent<PlayerManager>();
@@ -200,13 +184,13 @@ namespace StraftatDeathmatch.Tests
             TestWorld.Wait(2.5f);
             Assert.Contains("player=1 attempt=1: direct spawn failed", TestWorld.Log);
             Assert.Contains("player=1 attempt=1: native respawn failed", TestWorld.Log);
-            Assert.False(Alive("B"));
+            Assert.False(TestWorld.Alive("B"));
             manager.characterPrefab = prefab;
             TestWorld.Wait(1.5f);
             Assert.DoesNotContain("attempt=2", TestWorld.Log);
             TestWorld.Wait(1.5f);
             Assert.Contains("player=1 attempt=2: spawned at 'SpawnPoint", TestWorld.Log);
-            Assert.True(Alive("B"));
+            Assert.True(TestWorld.Alive("B"));
 
             foreach (SpawnPoint point in Object.FindObjectsOfType<SpawnPoint>(true))
             {
@@ -215,7 +199,7 @@ namespace StraftatDeathmatch.Tests
             Lobby.Hit("A", "B", 100f);
             TestWorld.Wait(2.5f);
             Assert.Contains("player=1 attempt=1: native respawn invoked", TestWorld.Log);
-            Assert.True(Alive("B"));
+            Assert.True(TestWorld.Alive("B"));
         }
     }
 }

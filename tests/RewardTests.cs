@@ -155,7 +155,7 @@ namespace StraftatDeathmatch.Tests
             TestWorld.Wait(0.2f);
             Assert.Equal(3f, Health("B").health);
             var notice = MyceliumNetwork.Sent.Single(s => s.Method == "ReceiveKillHeal");
-            Assert.Equal(new Steamworks.CSteamID(101UL), notice.Target);
+            Assert.Equal(new Steamworks.CSteamID(TestWorld.SteamBase + 1), notice.Target);
             Assert.Equal(Id("B"), notice.Args[0]);
 
             DeathmatchPlugin.KillHealing.Value = false;

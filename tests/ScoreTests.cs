@@ -12,10 +12,7 @@ namespace StraftatDeathmatch.Tests
         internal static DeathmatchPlugin Match(params string[] names)
         {
             DeathmatchPlugin plugin = TestWorld.Start();
-            for (int i = 0; i < names.Length; i++)
-            {
-                Lobby.Join(names[i], 100UL + (ulong)i, own: i == 0);
-            }
+            TestWorld.Players(names);
             Lobby.StartRound();
             TestWorld.Wait(3.5f);
             return plugin;

@@ -35,8 +35,6 @@ namespace StraftatDeathmatch.Tests
         private static Transform[] Heads() =>
             Object.FindObjectsOfType<Transform>().Where(t => t.name == "Deathmatch Ace Bounty").ToArray();
 
-        private static int BodyId(string name) => Lobby.Body(name).GetComponent<FishNet.Object.NetworkObject>().ObjectId;
-
         private static object[] Snapshot(string scores, string scene = Session.FirstMap, bool reload = false) =>
             new object[] { true, true, 20, 300, true, false, scores, true, "Gun", "DualLauncher", "", false, true, reload, "", "", scene };
 
@@ -101,10 +99,10 @@ namespace StraftatDeathmatch.Tests
             Assert.Contains(MatchLogs.Instance.lines, l => l.Contains("Revenge and shutdown! Bob defeated ace Host."));
 
             Canvas flash = Object.FindObjectOfType<KillHealFlash>().GetComponent<Canvas>();
-            MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "ReceiveKillHeal", HostId, 2, BodyId("Carl"), Session.FirstMap);
+            MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "ReceiveKillHeal", HostId, 2, TestWorld.BodyId("Carl"), Session.FirstMap);
             Host.Frame();
             Assert.False(flash.enabled);
-            MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "ReceiveKillHeal", HostId, 1, BodyId("Bob"), Session.FirstMap);
+            MyceliumNetwork.Receive(DeathmatchPlugin.ModId, "ReceiveKillHeal", HostId, 1, TestWorld.BodyId("Bob"), Session.FirstMap);
             Host.Frame();
             Assert.True(flash.enabled);
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using Example;
+using FishNet.Object;
 using HarmonyLib;
 using StraftatDeathmatch;
 using UnityEngine;
@@ -29,6 +30,25 @@ namespace StraftatDeathmatch.Tests
             BepInEx.Logging.Logger.Lines.Clear();
             return Session.Load(asHost);
         }
+
+        public const ulong SteamBase = 76561198000000100UL;
+
+        // Players join in this order; the first is this peer's own player.
+        public static void Players(params string[] names)
+        {
+            for (int i = 0; i < names.Length; i++)
+            {
+                Lobby.Join(names[i], SteamBase + (ulong)i, own: i == 0);
+            }
+        }
+
+        public static bool Alive(string name)
+        {
+            GameObject body = Lobby.Body(name);
+            return body != null && body.activeInHierarchy && !body.GetComponent<PlayerHealth>().isKilled;
+        }
+
+        public static int BodyId(string name) => Lobby.Body(name).GetComponent<NetworkObject>().ObjectId;
 
         public static string Log => string.Join("\n", BepInEx.Logging.Logger.Lines);
 
