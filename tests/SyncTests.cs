@@ -230,11 +230,23 @@ namespace StraftatDeathmatch.Tests
         [Fact]
         public void ASystemCjkFontIsAttachedAsFallbackOnce()
         {
-            TMP_FontAsset chatFont = PlayInChinese();
-            TMP_FontAsset cjk = Assert.Single(chatFont.fallbackFontAssetTable);
-            Assert.Contains(cjk, TMP_Settings.defaultFontAsset.fallbackFontAssetTable);
-            Assert.Equal("wqy-microhei.ttc", Path.GetFileName(cjk.faceFile));
-            Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("[Localization] Chinese glyph probe passed using wqy-microhei.ttc"));
+            string[] folders = Font.OSFontFolders;
+            string fontFolder = Path.Combine(Path.GetTempPath(), "cjk-font-here");
+            Directory.CreateDirectory(fontFolder);
+            File.WriteAllBytes(Path.Combine(fontFolder, "wqy-microhei.ttc"), new byte[0]);
+            Font.OSFontFolders = new[] { fontFolder };
+            try
+            {
+                TMP_FontAsset chatFont = PlayInChinese();
+                TMP_FontAsset cjk = Assert.Single(chatFont.fallbackFontAssetTable);
+                Assert.Contains(cjk, TMP_Settings.defaultFontAsset.fallbackFontAssetTable);
+                Assert.Equal("wqy-microhei.ttc", Path.GetFileName(cjk.faceFile));
+                Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("[Localization] Chinese glyph probe passed using wqy-microhei.ttc"));
+            }
+            finally
+            {
+                Font.OSFontFolders = folders;
+            }
         }
 
         [Fact]
