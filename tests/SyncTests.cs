@@ -206,64 +206,55 @@ namespace StraftatDeathmatch.Tests
             }
         }
 
-        // Host kills Bob three times in Chinese: the scoreboard shows and the ace announcement reaches the chat.
-        private static TMP_FontAsset PlayInChinese()
+        // Host kills Bob three times in Chinese, with the system's fonts looked for in fontFolder only: the scoreboard shows and the ace announcement reaches the chat.
+        private static TMP_FontAsset PlayInChinese(string fontFolder)
         {
-            ForgetFont();
-            TestWorld.Start();
-            DeathmatchPlugin.Language.Value = "zh-CN";
-            TMP_FontAsset chatFont = new TMP_FontAsset { name = "Chat" };
-            MatchLogs.Instance.chatLinePrefab.GetComponentInChildren<TMP_Text>().font = chatFont;
-            JoinAll(asHost: true);
-            Lobby.StartRound();
-            TestWorld.Wait(4f);
-            for (int i = 0; i < 3; i++)
+            string[] folders = Font.OSFontFolders;
+            Font.OSFontFolders = new[] { fontFolder };
+            try
             {
-                Lobby.Hit("Host", "Bob", 100f);
-                TestWorld.Wait(2.5f);
+                ForgetFont();
+                TestWorld.Start();
+                DeathmatchPlugin.Language.Value = "zh-CN";
+                TMP_FontAsset chatFont = new TMP_FontAsset { name = "Chat" };
+                MatchLogs.Instance.chatLinePrefab.GetComponentInChildren<TMP_Text>().font = chatFont;
+                JoinAll(asHost: true);
+                Lobby.StartRound();
+                TestWorld.Wait(4f);
+                for (int i = 0; i < 3; i++)
+                {
+                    Lobby.Hit("Host", "Bob", 100f);
+                    TestWorld.Wait(2.5f);
+                }
+                Assert.Contains("死亡竞赛", Hud());
+                Assert.Contains(MatchLogs.Instance.lines, l => l.Contains("晋升高手"));
+                return chatFont;
             }
-            Assert.Contains("死亡竞赛", Hud());
-            Assert.Contains(MatchLogs.Instance.lines, l => l.Contains("晋升高手"));
-            return chatFont;
+            finally
+            {
+                Font.OSFontFolders = folders;
+            }
         }
 
         [Fact]
         public void ASystemCjkFontIsAttachedAsFallbackOnce()
         {
-            string[] folders = Font.OSFontFolders;
             string fontFolder = Path.Combine(Path.GetTempPath(), "cjk-font-here");
             Directory.CreateDirectory(fontFolder);
             File.WriteAllBytes(Path.Combine(fontFolder, "wqy-microhei.ttc"), new byte[0]);
-            Font.OSFontFolders = new[] { fontFolder };
-            try
-            {
-                TMP_FontAsset chatFont = PlayInChinese();
-                TMP_FontAsset cjk = Assert.Single(chatFont.fallbackFontAssetTable);
-                Assert.Contains(cjk, TMP_Settings.defaultFontAsset.fallbackFontAssetTable);
-                Assert.Equal("wqy-microhei.ttc", Path.GetFileName(cjk.faceFile));
-                Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("[Localization] Chinese glyph probe passed using wqy-microhei.ttc"));
-            }
-            finally
-            {
-                Font.OSFontFolders = folders;
-            }
+            TMP_FontAsset chatFont = PlayInChinese(fontFolder);
+            TMP_FontAsset cjk = Assert.Single(chatFont.fallbackFontAssetTable);
+            Assert.Contains(cjk, TMP_Settings.defaultFontAsset.fallbackFontAssetTable);
+            Assert.Equal("wqy-microhei.ttc", Path.GetFileName(cjk.faceFile));
+            Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("[Localization] Chinese glyph probe passed using wqy-microhei.ttc"));
         }
 
         [Fact]
         public void WithoutACjkFontItWarnsOnceAndStillSetsTheText()
         {
-            string[] folders = Font.OSFontFolders;
-            Font.OSFontFolders = new[] { Path.Combine(Path.GetTempPath(), "no-fonts-here") };
-            try
-            {
-                TMP_FontAsset chatFont = PlayInChinese();
-                Assert.Empty(chatFont.fallbackFontAssetTable);
-                Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("[Localization] No CJK font available."));
-            }
-            finally
-            {
-                Font.OSFontFolders = folders;
-            }
+            TMP_FontAsset chatFont = PlayInChinese(Path.Combine(Path.GetTempPath(), "no-fonts-here"));
+            Assert.Empty(chatFont.fallbackFontAssetTable);
+            Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("[Localization] No CJK font available."));
         }
     }
 }
