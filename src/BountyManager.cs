@@ -102,7 +102,7 @@ internal static class BountyManager
 	private static void DrawThroughWalls()
 	{
 		Camera? camera = CombatVisuals.LocalCamera();
-		if (_camera != camera)
+		if (!ReferenceEquals(_camera, camera))
 		{
 			ReleaseOverlay();
 			_camera = camera;

@@ -397,7 +397,7 @@ namespace StraftatDeathmatch
             if (obj == null) return;
             try
             {
-                NetworkObject networkObject = obj.GetComponentInParent<NetworkObject>();
+                NetworkObject networkObject = obj.GetComponentInParent<NetworkObject>(true);
                 if (networkObject != null && networkObject.IsSpawned &&
                     InstanceFinder.ServerManager != null)
                 {

@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using FishNet.Managing.Server;
 using FishNet.Object;
+using HarmonyLib;
 using MyceliumNetworking;
 using Steamworks;
 using UnityEngine;
@@ -15,6 +18,11 @@ namespace StraftatDeathmatch.Tests
             return Object.FindObjectsOfType<RagdollDress>().Select(r => r.gameObject).FirstOrDefault(r => r.name == "Ragdoll " + body.name);
         }
 
+        // What the host despawns through FishNet, which tells the clients; a plain Destroy does not.
+        private static readonly List<NetworkObject> Despawned = new List<NetworkObject>();
+
+        private static void RecordDespawn(NetworkObject networkObject) => Despawned.Add(networkObject);
+
         [Fact]
         public void DeathRemovesTheVictimsItemsAndExplosivesAndItsRagdollAtRespawn()
         {
@@ -27,6 +35,10 @@ namespace StraftatDeathmatch.Tests
             GameObject mineB = Lobby.PlaceMine("B"), claymoreB = Lobby.PlaceMine("B", claymore: true);
             GameObject mineA = Lobby.PlaceMine("A");
             GameObject bodyB = Lobby.Body("B");
+            NetworkObject[] held = { gun.GetComponent<NetworkObject>(), glock.GetComponent<NetworkObject>() };
+            Despawned.Clear();
+            new Harmony("tests.despawns").Patch(AccessTools.Method(typeof(ServerManager), nameof(ServerManager.Despawn)),
+                prefix: new HarmonyMethod(typeof(CleanupTests), nameof(RecordDespawn)));
 
             Lobby.Hit("A", "B", 100f);
             // The sweep's clock is static and this world's clock restarted at 0: start the sweep clock again.
@@ -36,6 +48,7 @@ namespace StraftatDeathmatch.Tests
             stray.GetComponent<ItemBehaviour>().rootObject = bodyB;
             Host.Frame();
             Assert.True(gun == null && glock == null && mineB == null && claymoreB == null);
+            Assert.Equal(held, Despawned.Intersect(held));
             Assert.True(mineA != null);
             TestWorld.Wait(1.1f);
             Assert.True(stray == null);

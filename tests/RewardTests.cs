@@ -108,6 +108,15 @@ namespace StraftatDeathmatch.Tests
             TestWorld.Wait(20f);
             GameObject head = Heads().Single();
             Assert.True(head.activeSelf);
+            // With the local camera destroyed and none left, the head is no longer drawn through walls.
+            CommandBuffer overlay = CombatVisuals.LocalCamera().GetCommandBuffers(CameraEvent.AfterEverything).Single();
+            Assert.NotEmpty(overlay.Draws);
+            foreach (Camera camera in Object.FindObjectsOfType<Camera>(true))
+            {
+                Object.DestroyImmediate(camera);
+            }
+            Host.Frame();
+            Assert.Empty(overlay.Draws);
             TestWorld.Wait(3.5f);
             var shown = new HashSet<bool>();
             for (int i = 0; i < 60; i++)

@@ -292,7 +292,7 @@ namespace StraftatDeathmatch
         {
             try {
                 ConfigEntryBase entry = Entry(option);
-                if (entry == null) return;
+                if (entry == null) { ClearInfoPostfix(__instance); return; }
                 DeathmatchOptionInfo binding = __instance.GetComponent<DeathmatchOptionInfo>() ?? __instance.gameObject.AddComponent<DeathmatchOptionInfo>();
                 binding.Entry = entry;
                 binding.Title = _infoName.GetValue(__instance) as TMP_Text;
