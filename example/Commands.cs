@@ -42,6 +42,10 @@ namespace Example
         public void Run(string line)
         {
             string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0)
+            {
+                return;
+            }
             try
             {
                 switch (w[0].ToLowerInvariant())
@@ -58,7 +62,7 @@ namespace Example
                     case "move": Move(Args(w, 3, 3)); break;
                     case "face": Args(w, 2, 2); Living(w[1]); Body(w[2]); Act(() => Lobby.Face(w[1], w[2])); break;
                     case "press": Press(Args(w, 1, 1)[1]); break;
-                    case "set": Set(line.Substring(3).Trim()); break;
+                    case "set": Set(line.TrimStart().Substring(3).Trim()); break;
                     case "wait": Wait(Number(Args(w, 1, 1)[1], 0f, 3600f)); break;
                     case "map": Args(w, 1, 1); Act(() => Lobby.LoadMap(w[1])); break;
                     case "screen": Args(w, 0, 0); Screen(); break;
