@@ -162,9 +162,9 @@ namespace Example
             }
             int shots = weapon.ShotsFired - before;
             string rounds = shots == 0 ? "no round went off" : shots == 1 ? "a round went off" : shots + " rounds went off";
-            string left2 = weapon != null && (hands.objInHand == held || hands.objInLeftHand == held)
+            string remaining = weapon != null && (hands.objInHand == held || hands.objInLeftHand == held)
                 ? weapon.currentAmmo + " left in the magazine" : "0 left, the empty weapon is gone from the hand";
-            Console.WriteLine(w[1] + " fires " + Name(held) + (aimed ? " aimed" : " from the hip") + ": " + rounds + ", " + left2);
+            Console.WriteLine(w[1] + " fires " + Name(held) + (aimed ? " aimed" : " from the hip") + ": " + rounds + ", " + remaining);
         }
 
         private void Switch(string name)

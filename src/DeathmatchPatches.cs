@@ -28,8 +28,8 @@ internal static class DeathmatchPatches
         UnderdogBonus.Apply(_harmony);
         SuppressionGuard.Apply(_harmony);
         KillCredit.Apply(_harmony);
-        var sigClientId = new[] { typeof(int), typeof(int), typeof(Vector3), typeof(Quaternion) };
-        var sigUsernameArmor = new[] { typeof(int), typeof(int) };
+        var sigSuitCigPose = new[] { typeof(int), typeof(int), typeof(Vector3), typeof(Quaternion) };
+        var sigSuitCig = new[] { typeof(int), typeof(int) };
 
         try { NativeDeathHook.Apply(_harmony, typeof(DeathmatchPatches), nameof(GameManager_PlayerDied_Prefix), nameof(GameManager_PlayerDiedGeneration_Prefix)); DeathHooked = true; }
         catch (Exception e) { DeathmatchPlugin.Log?.LogError($"[Patch] no supported death notification; Deathmatch stays off: {e.GetType().Name} - {e.Message}"); }
@@ -41,8 +41,8 @@ internal static class DeathmatchPatches
 
         // ── Spawning ─────────────────────────────────────────────────────
         Prefix(typeof(PlayerManager), nameof(PlayerManager.ReturnSpawnPoint), nameof(PlayerManager_ReturnSpawnPoint_Prefix));
-        Prefix(typeof(PlayerManager), nameof(PlayerManager.SpawnPlayer), nameof(PlayerManager_SpawnPlayer2_Prefix), sigUsernameArmor);
-        Postfix(typeof(PlayerManager), nameof(PlayerManager.SpawnPlayer), nameof(PlayerManager_SpawnPlayer4_Postfix), sigClientId);
+        Prefix(typeof(PlayerManager), nameof(PlayerManager.SpawnPlayer), nameof(PlayerManager_SpawnPlayer2_Prefix), sigSuitCig);
+        Postfix(typeof(PlayerManager), nameof(PlayerManager.SpawnPlayer), nameof(PlayerManager_SpawnPlayer4_Postfix), sigSuitCigPose);
         Postfix(typeof(PlayerManager), nameof(PlayerManager.WaitForRoundStart), nameof(PlayerManager_WaitForRoundStart_Postfix));
         Prefix(typeof(PlayerManager), nameof(PlayerManager.IncrementReadyPlayers), nameof(PlayerManager_Ready_Prefix));
         Prefix(typeof(PauseManager), nameof(PauseManager.StartRoundDelay), nameof(PauseManager_StartRoundDelay_Prefix));
@@ -196,8 +196,8 @@ internal static class DeathmatchPatches
         if (!Active || !PlayerLookup.IsServer) return true;
         try
         {
-            var mine = __instance.GetComponent<ClientInstance>();
-            if (SpawnSelector.TryPick(mine != null ? mine.PlayerId : -1,
+            var client = __instance.GetComponent<ClientInstance>();
+            if (SpawnSelector.TryPick(client != null ? client.PlayerId : -1,
                                       out var spawn, out _, out _))
             {
                 __result = spawn.transform;
@@ -215,8 +215,8 @@ internal static class DeathmatchPatches
         if (!Active || !PlayerLookup.IsServer) return true;
         try
         {
-            var mine = __instance.GetComponent<ClientInstance>();
-            int id = mine != null ? mine.PlayerId : -1;
+            var client = __instance.GetComponent<ClientInstance>();
+            int id = client != null ? client.PlayerId : -1;
             if (!SpawnSelector.TryPick(id, out var spawn, out var pos, out var rot)) return true;
             if (RespawnController.InvokeSpawnPlayer(__instance, __0, __1, pos, rot))
             {
@@ -235,13 +235,13 @@ internal static class DeathmatchPatches
         if (!Active || __instance == null) return;
         try
         {
-            var mine = __instance.GetComponent<ClientInstance>();
-            if (mine == null || mine.PlayerId < 0) return;
+            var client = __instance.GetComponent<ClientInstance>();
+            if (client == null || client.PlayerId < 0) return;
             if (PlayerLookup.IsServer)
             {
-                RespawnController.RememberCosmetics(mine.PlayerId, __0, __1);
-                RespawnController.OnServerSpawned(mine.PlayerId);
-                if (GameManager.Instance != null) GameManager.Instance.alivePlayers.Add(mine.PlayerId);
+                RespawnController.RememberCosmetics(client.PlayerId, __0, __1);
+                RespawnController.OnServerSpawned(client.PlayerId);
+                if (GameManager.Instance != null) GameManager.Instance.alivePlayers.Add(client.PlayerId);
                 ScoreKeeper.MarkDirty();
             }
         }
@@ -433,8 +433,8 @@ internal static class DeathmatchPatches
         try
         {
             if (obj == null) { RespawnController.ClearHand(__instance, rightHand); return false; }
-            var no = obj.GetComponent<NetworkObject>();
-            if (no != null && !no.IsSpawned) { RespawnController.ClearHand(__instance, rightHand); return false; }
+            var networkObject = obj.GetComponent<NetworkObject>();
+            if (networkObject != null && !networkObject.IsSpawned) { RespawnController.ClearHand(__instance, rightHand); return false; }
             // A fatal hit offers no hand-drop chance; never spawn a dead body's
             // weapon into the world.
             if (IsDead(__instance))

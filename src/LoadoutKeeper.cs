@@ -340,8 +340,8 @@ namespace StraftatDeathmatch
             if (goLeft != null)
             {
                 GameObject rightNow = pickup.sync___get_value_hasObjectInHand() ? pickup.sync___get_value_objInHand() : null;
-                Weapon rw2 = rightNow != null ? rightNow.GetComponent<Weapon>() : null;
-                bool rightTwoHanded = rw2 != null && rw2.requireBothHands;
+                Weapon rightWeapon = rightNow != null ? rightNow.GetComponent<Weapon>() : null;
+                bool rightTwoHanded = rightWeapon != null && rightWeapon.requireBothHands;
 
                 if (!Reloading.ReloadBalance.Active && !rightTwoHanded && !pickup.sync___get_value_hasObjectInLeftHand()
                     && Equip(pickup, goLeft, false)) restored++;
@@ -365,11 +365,11 @@ namespace StraftatDeathmatch
 
             if (list.Count == 0)
             {
-                string fb = LoadoutRules.DefaultWeapon;
-                if (fb.Length > 0)
+                string fallback = LoadoutRules.DefaultWeapon;
+                if (fallback.Length > 0)
                 {
-                    if (LoadoutRules.IsKnownWeapon(fb)) list.Add(fb);
-                    else DeathmatchPlugin.Log?.LogWarning($"[Loadout] default weapon '{fb}' is not a known weapon prefab");
+                    if (LoadoutRules.IsKnownWeapon(fallback)) list.Add(fallback);
+                    else DeathmatchPlugin.Log?.LogWarning($"[Loadout] default weapon '{fallback}' is not a known weapon prefab");
                 }
             }
 

@@ -88,8 +88,8 @@ namespace StraftatDeathmatch
       if (pick.Count > 1)
       {
         var first = LoadoutRules.GetPrefab(pick[0]);
-        var fw = first != null ? first.GetComponent<Weapon>() : null;
-        if (Reloading.ReloadBalance.Active || (fw != null && fw.requireBothHands))
+        var firstWeapon = first != null ? first.GetComponent<Weapon>() : null;
+        if (Reloading.ReloadBalance.Active || (firstWeapon != null && firstWeapon.requireBothHands))
           pick.RemoveAt(1);
       }
 

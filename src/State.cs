@@ -326,10 +326,10 @@ namespace StraftatDeathmatch {
                 int id = kv.Key;
                 int kills;
                 int deaths;
-                int kpd = Kills.TryGetValue(id, out kills) ? kills : 0;
-                int dpd = Deaths.TryGetValue(id, out deaths) ? deaths : 0;
+                int killCount = Kills.TryGetValue(id, out kills) ? kills : 0;
+                int deathCount = Deaths.TryGetValue(id, out deaths) ? deaths : 0;
                 if (sb.Length > 0) sb.Append(';');
-                sb.Append(id).Append(':').Append(kpd).Append(':').Append(dpd)
+                sb.Append(id).Append(':').Append(killCount).Append(':').Append(deathCount)
                   .Append(':').Append(CombatRules.Get(Scores, id)).Append(':').Append(CombatRules.Get(Streaks, id))
                   .Append(':').Append(IsUnderdog(id) ? 1 : 0)
                   .Append(':').Append(IsAce(id) ? 1 : 0);
