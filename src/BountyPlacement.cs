@@ -92,7 +92,7 @@ internal static class BountyPlacement
 			Vector3 offset = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * .55f;
 			if (!Floor(point + offset + Vector3.up * .3f, .6f, out RaycastHit support) || Mathf.Abs(support.point.y - point.y) > .2f) return false;
 		}
-		count = Physics.OverlapSphereNonAlloc(point + Vector3.up * .8f, .6f, Nearby, ~0, QueryTriggerInteraction.Collide);
+		count = Physics.OverlapSphereNonAlloc(point + Vector3.up * .8f, .6f, Nearby, Physics.AllLayers, QueryTriggerInteraction.Collide);
 		if (count == Nearby.Length) return false;
 		for (int i = 0; i < count; i++) if (Nearby[i].GetComponentInParent<DamageZone>() != null) return false;
 		return true;

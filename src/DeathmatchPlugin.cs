@@ -350,7 +350,7 @@ namespace StraftatDeathmatch
                 ChineseFont.PrepareLogFont();
                 if (MatchLogs.Instance != null)
                     MatchLogs.Instance.WriteLocalLog(
-                        "<size=120%><b><color=#FF4040>[DM]</color></b> " + text + "</size>");
+                        "<size=120%>" + ScoreKeeper.Tag + " " + text + "</size>");
             }
             catch (Exception e) { Log?.LogWarning("[Announcement] Local display failed: " + e.Message); }
         }

@@ -274,7 +274,7 @@ namespace StraftatDeathmatch
                     if (MyceliumNetwork.InLobby)
                     {
                         MyceliumNetwork.RPCTarget(
-                            20260905u, "RequestLoadoutV2",
+                            DeathmatchPlugin.ModId, nameof(DeathmatchPlugin.RequestLoadoutV2),
                             MyceliumNetwork.LobbyHost, ReliableType.Reliable,
                             localPlayerId, wantRight, wantLeft, netObj.ObjectId,
                             scene, _requestId);

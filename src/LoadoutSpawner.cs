@@ -119,8 +119,8 @@ namespace StraftatDeathmatch
       try
       {
         MyceliumNetworking.MyceliumNetwork.RPCTarget(
-            20260905u,
-            "LoadoutSpawnedV2",
+            DeathmatchPlugin.ModId,
+            nameof(DeathmatchPlugin.LoadoutSpawnedV2),
             sender,
             MyceliumNetworking.ReliableType.Reliable,
             args);

@@ -269,7 +269,7 @@ namespace StraftatDeathmatch
             try {
                 Dictionary<string, GameObject[]> cache = _optionCache.GetValue(__instance) as Dictionary<string, GameObject[]>;
                 GameObject[] rows;
-                if (cache == null || !cache.TryGetValue("com.ralrevik.straftatdeathmatch", out rows)) return;
+                if (cache == null || !cache.TryGetValue(DeathmatchPlugin.PluginGuid, out rows)) return;
                 TMP_Text extraText = null;
                 foreach (GameObject go in rows) {
                     if (go == null) continue;
