@@ -183,14 +183,12 @@ internal static class BountyManager
 				if (mesh.name == "SM_Aboubi_Head00") { _head = mesh; break; }
 		if (_gold == null)
 		{
-			var material = new Material(Shader.Find("Standard")) { name = "Deathmatch Bounty Gold", color = new Color(1f, .65f, .06f) };
-			_gold = material;
+			_gold = new Material(Shader.Find("Standard")) { name = "Deathmatch Bounty Gold", color = new Color(1f, .65f, .06f) };
 			_gold.SetFloat("_Metallic", .65f);
 			_gold.SetFloat("_Glossiness", .7f);
 			_gold.EnableKeyword("_EMISSION");
 			_gold.SetColor("_EmissionColor", new Color(.65f, .28f, .015f));
-			var glowMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Deathmatch Bounty Halo", color = new Color(1f, .7f, .08f) };
-			_glow = glowMaterial;
+			_glow = new Material(Shader.Find("Sprites/Default")) { name = "Deathmatch Bounty Halo", color = new Color(1f, .7f, .08f) };
 		}
 		var root = new GameObject("Deathmatch Ace Bounty");
 		if (_head != null)

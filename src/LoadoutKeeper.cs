@@ -433,7 +433,7 @@ namespace StraftatDeathmatch
                     pickup.sync___set_value_objInHand(go, true);
                     pickup.sync___set_value_hasObjectInHand(true, true);
                     _miSetObjectInHandServer.Invoke(pickup,
-                        new object[] { go, t.position, t.rotation, ((Component)cam).gameObject, true });
+                        new object[] { go, t.position, t.rotation, cam.gameObject, true });
                     pickup.SetRightIKTarget(ib.gripRight);
                     if (w.requireBothHands)
                         pickup.SetLeftIKTarget(ib.gripLeft);
@@ -446,7 +446,7 @@ namespace StraftatDeathmatch
                     PlayPickupSound(pickup);
 
                     _miSetObjectInHandServer.Invoke(pickup,
-                        new object[] { go, t.position, t.rotation, ((Component)cam).gameObject, false });
+                        new object[] { go, t.position, t.rotation, cam.gameObject, false });
                     pickup.sync___set_value_objInLeftHand(go, true);
                     pickup.sync___set_value_hasObjectInLeftHand(true, true);
                     pickup.SetLeftIKTarget(ib.gripLeft);

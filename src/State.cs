@@ -98,8 +98,8 @@ namespace StraftatDeathmatch {
             get {
                 if (!PlayerLookup.IsServer) {
                     if (SyncedSecondsLeft < 0 || !_clockRunning || MatchOver) return SyncedSecondsLeft;
-                    double age = Time.unscaledTime - LastSyncTime;
-                    return Mathf.Max(0, Mathf.CeilToInt(SyncedSecondsLeft - (float)age));
+                    float age = Time.unscaledTime - LastSyncTime;
+                    return Mathf.Max(0, Mathf.CeilToInt(SyncedSecondsLeft - age));
                 }
                 int limit = DeathmatchPlugin.TimeLimitMinutes.Value;
                 if (limit <= 0) return -1;
@@ -277,7 +277,7 @@ namespace StraftatDeathmatch {
             MatchOver = true;
             _dirty = true;
             DeathmatchPlugin.Log?.LogInfo("[Score] player " + winnerId + " wins (" + why + ")");
-            MonoBehaviour runner = GameManager.Instance != null ? (MonoBehaviour)GameManager.Instance : DeathmatchPlugin.Instance;
+            MonoBehaviour runner = GameManager.Instance != null ? GameManager.Instance : DeathmatchPlugin.Instance;
             if (runner != null) runner.StartCoroutine(WinSequence(winnerId));
         }
 
